@@ -87,7 +87,7 @@ internal sealed class PrefabIconSources
     /// Unity's bool conversion treats a destroyed sprite as missing; when ObjectDB or the Hammer
     /// icons are unavailable, only the null and name checks apply.
     /// </summary>
-    private static bool IsSpecificIcon(Sprite? sprite) => sprite && sprite!.name != "mapicon_hildir1" &&
+    internal static bool IsSpecificIcon(Sprite? sprite) => sprite && sprite!.name != "mapicon_hildir1" &&
         (ObjectDB.instance?.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_icons is not { Length: > 0 } hammer ||
         sprite != hammer[0]);
 
