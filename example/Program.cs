@@ -87,7 +87,7 @@ public static class Program
         return answers;
     }
 
-    private static Sprite Icon(string name)
+    public static Sprite Icon(string name)
     {
         Sprite sprite = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
         sprite.name = name;

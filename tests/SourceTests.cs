@@ -16,27 +16,20 @@ public class SourceTests
         return piece;
     }
 
-    private static Sprite Icon(string name)
-    {
-        Sprite sprite = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
-        sprite.name = name;
-        return sprite;
-    }
-
     [Fact]
     public void ItemDropIconWinsAndGenericIconsAreRefused()
     {
         JobTests.FreshSave();
         Program.Run();
-        Sprite own = Icon("own"), hammer = ObjectDB.instance!.GetItemPrefab("Hammer")!.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0];
+        Sprite own = Program.Icon("own"), hammer = ObjectDB.instance!.GetItemPrefab("Hammer")!.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0];
         Piece piece = Piece("source_item");
-        Indexing.Add(new Item(piece.gameObject, Icon("vnei")));
+        Indexing.Add(new Item(piece.gameObject, Program.Icon("vnei")));
         ItemDrop.ItemData.SharedData shared = piece.gameObject.AddComponent<ItemDrop>().m_itemData.m_shared;
         shared.m_icons = new[] { own };
         Assert.Same(own, new PrefabIconSources().ExistingIcon(piece));
         shared.m_icons = new[] { hammer };
         Assert.Equal("vnei", new PrefabIconSources().ExistingIcon(piece)!.name);
-        Indexing.Add(new Item(piece.gameObject, Icon("mapicon_hildir1")));
+        Indexing.Add(new Item(piece.gameObject, Program.Icon("mapicon_hildir1")));
         Assert.Null(new PrefabIconSources().ExistingIcon(piece));
     }
 
@@ -46,8 +39,8 @@ public class SourceTests
         JobTests.FreshSave();
         List<GameObject> pieces = Program.Run();
         PrefabIconSources sources = new();
-        Sprite own = Icon("own");
-        Indexing.Add(new Item(Piece("source_vnei").gameObject, Icon("vnei")));
+        Sprite own = Program.Icon("own");
+        Indexing.Add(new Item(Piece("source_vnei").gameObject, Program.Icon("vnei")));
         Assert.Null(sources.ExistingIcon(Piece("source_vnei")));
         Piece placeholder = Piece("source_placeholder");
         Indexing.Add(new Item(placeholder.gameObject, null));
