@@ -91,7 +91,7 @@ internal sealed class IconSnapshot : IDisposable
 	private void ReadFrame(Texture2D image, bool refining)
 	{
 		RenderTexture prevTarget = RenderTexture.active;
-		RenderTexture rt = RenderTexture.GetTemporary(Size, Size);
+		RenderTexture rt = RenderTexture.GetTemporary(Size, Size, 24);
 		try
 		{
 			_camera.targetTexture = rt;
