@@ -14,7 +14,6 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Bootstrap;
-using HarnessPrefabs;
 using UnityEngine;
 
 namespace HarnessPrefabs;
@@ -24,12 +23,10 @@ internal static class PrefabIconPng
 {
     private const int Size = 128;
     /// <summary>
-    /// Bound once through reflection to the ImageConversion.LoadImage(Texture2D, byte[]) overload;
-    /// calling it fills the texture from the bytes and reports whether decoding succeeded.
+    /// Bound to the ImageConversion.LoadImage(Texture2D, byte[]) overload; calling it fills the
+    /// texture from the bytes and reports whether decoding succeeded.
     /// </summary>
-    private static readonly Func<Texture2D, byte[], bool> Decode = (Func<Texture2D, byte[], bool>)Delegate.CreateDelegate(
-        typeof(Func<Texture2D, byte[], bool>),
-        typeof(ImageConversion).GetMethod(nameof(ImageConversion.LoadImage), new[] { typeof(Texture2D), typeof(byte[]) })!);
+    private static readonly Func<Texture2D, byte[], bool> Decode = ImageConversion.LoadImage;
 
     /// <summary>
     /// The owner GUID is part of the key, so the same prefab gets a separate file for each owning
