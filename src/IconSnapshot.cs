@@ -186,11 +186,11 @@ internal sealed class IconSnapshot : IDisposable
 				float s = Scale;
 				m.m00 = m.m11 = s;
 				// This moves the box centre to the middle. In clip space the centre sits at (xMin
-				// + xMax - Size)/128, which is then scaled by s and negated. For example, xMin 10,
+				// + xMax - Size)/Size, which is then scaled by s and negated. For example, xMin 10,
 				// xMax 50 and a 40-pixel span give s 2.816 and an offset of 1.496, which moves the
 				// centre from -0.53 to 0.
-				m.m03 = s * (Size - Bounds.xMin - Bounds.xMax) / 128f;
-				m.m13 = s * (Size - Bounds.yMin - Bounds.yMax) / 128f;
+				m.m03 = s * (Size - Bounds.xMin - Bounds.xMax) / Size;
+				m.m13 = s * (Size - Bounds.yMin - Bounds.yMax) / Size;
 				return m;
 			}
 		}
@@ -205,12 +205,11 @@ internal sealed class IconSnapshot : IDisposable
 			float expectW = Bounds.width * s;
 			float expectH = Bounds.height * s;
 			float expectArea = Count * s * s;
-			bool sizeOk = Math.Abs(next.Bounds.width - expectW) <= Math.Max(6f, expectW * 0.125f)
+			return Math.Abs(next.Bounds.width - expectW) <= Math.Max(6f, expectW * 0.125f)
 				&& Math.Abs(next.Bounds.height - expectH) <= Math.Max(6f, expectH * 0.125f)
 				&& next.Count >= expectArea * 0.6f
 				&& next.Count <= expectArea * 1.6f
 				&& next.Solid >= 8;
-			return sizeOk;
 		}
 	}
 }
